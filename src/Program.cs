@@ -1,0 +1,3 @@
+using LanleNo.Cli;
+
+return await CliApp.CreateDefault().RunAsync(args);
