@@ -84,7 +84,7 @@ public sealed class CliApp
         new ConsolePrompt(),
         ICredentialStore.ForCurrentPlatform(),
         Environment.GetEnvironmentVariable,
-        credentials => new SandboxClient(new Uri("https://pay-sandbox.payments.example"), SandboxClient.CreateDefaultHandler(), credentials),
+        credentials => new SandboxClient(new Uri(Environment.GetEnvironmentVariable("LANLENO_SANDBOX_URL") ?? "https://pay-sandbox.payments.example"), SandboxClient.CreateDefaultHandler(), credentials),
         Task.Delay);
 
     /// Runs one invocation and returns its exit code: 0 success, 1 operation failed, 2 wrong usage, 3 sandbox/setup problem.
