@@ -82,7 +82,7 @@ internal sealed class CommandLineCredentialStore : ICredentialStore
 
     public SandboxCredentials? Load()
     {
-        var (found, output) = Expect(_keychain ? Run(null, "find-generic-password", "-s", ICredentialStore.Service, "-w") : Run(null, "lookup", "service", ICredentialStore.Service));
+        var (found, output) = Expect(Lookup());
         if (!found) return null;
         var saved = JsonNode.Parse(output);
         return new SandboxCredentials(Json.Text(saved, "clientId") ?? string.Empty, Json.Text(saved, "clientSecret") ?? string.Empty, "saved login");
@@ -96,7 +96,7 @@ internal sealed class CommandLineCredentialStore : ICredentialStore
     {
         try
         {
-            var (exitCode, _, error) = Run(null, _keychain ? ["find-generic-password", "-s", ICredentialStore.Service] : ["lookup", "service", ICredentialStore.Service]);
+            var (exitCode, _, error) = Lookup();
             return exitCode == 0 || IsNotFound(exitCode, error) ? null : $"the {Name} did not answer ({error.Trim()})";
         }
         catch (Win32Exception)
@@ -104,6 +104,9 @@ internal sealed class CommandLineCredentialStore : ICredentialStore
             return _keychain ? "/usr/bin/security was not found" : "secret-tool is not installed (Debian package libsecret-tools)";
         }
     }
+
+    private (int ExitCode, string Output, string Error) Lookup() =>
+        _keychain ? Run(null, "find-generic-password", "-s", ICredentialStore.Service, "-w") : Run(null, "lookup", "service", ICredentialStore.Service);
 
     /// The tools' answer for "no such item": security exits 44; secret-tool exits 1 and says nothing.
     private bool IsNotFound(int exitCode, string error) => _keychain ? exitCode == 44 : exitCode == 1 && error.Length == 0;

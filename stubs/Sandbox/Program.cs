@@ -69,7 +69,7 @@ app.MapGet("/api/references/ppr", (int? pageSize) =>
 
 app.MapPost("/api/references/ppr", (JsonObject body) =>
 {
-    var amount = (body["amount"] as JsonValue)?.TryGetValue<decimal>(out var value) == true ? value : 0;
+    var amount = Amount(body);
     if (amount <= 0) return Error(400, "INVALID_AMOUNT", "The amount must be greater than zero.");
 
     var now = DateTimeOffset.UtcNow;
@@ -88,7 +88,7 @@ app.MapGet("/api/references/ppr/{number}", (string number) =>
 app.MapPost("/api/sandbox/ppr/payments", (JsonObject body, IHttpClientFactory clients) =>
 {
     var number = body["reference"]?.GetValue<string>() ?? string.Empty;
-    var amount = (body["amount"] as JsonValue)?.TryGetValue<decimal>(out var value) == true ? value : 0;
+    var amount = Amount(body);
     var callbackUrl = body["callbackUrl"]?.GetValue<string>();
     if (!references.TryGetValue(number, out var item))
         return Error(404, "REFERENCE_NOT_FOUND", $"Reference {number} was not found.");
@@ -170,7 +170,7 @@ async Task DeliverAsync(HttpClient http, Payment payment, string url, string? ac
             using var response = await http.SendAsync(request);
             status = (int)response.StatusCode;
             var answer = await response.Content.ReadAsStringAsync();
-            var accepted = response.IsSuccessStatusCode && TryParse(answer)?["Success"] is JsonValue success
+            var accepted = response.IsSuccessStatusCode && TryParse(answer) is JsonObject reply && reply["Success"] is JsonValue success
                            && success.TryGetValue<bool>(out var flag) && flag;
             if (!accepted) error = $"The application answered HTTP {status} without {{\"Success\": true}}.";
         }
@@ -183,6 +183,9 @@ async Task DeliverAsync(HttpClient http, Payment payment, string url, string? ac
         if (error is null) return;
     }
 }
+
+static decimal Amount(JsonObject body) =>
+    (body["amount"] as JsonValue)?.TryGetValue<decimal>(out var value) == true ? value : 0;
 
 static JsonNode? TryParse(string text)
 {
