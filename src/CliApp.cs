@@ -524,19 +524,19 @@ public sealed class CliApp
 
         ThrowIfFailed(response, "simulating the payment", Details(("reference", reference)));
 
-        var body_ = response.Body;
-        var callback = body_?["callback"];
+        var payment = response.Body;
+        var callback = payment?["callback"];
         // Uses the amount the sandbox reports as paid. It falls back to the requested amount when
         // that field is missing or is not a number.
-        var paid = (body_?["amountPaid"] as JsonValue)?.TryGetValue<decimal>(out var value) == true ? value : amount;
+        var paid = (payment?["amountPaid"] as JsonValue)?.TryGetValue<decimal>(out var value) == true ? value : amount;
 
         return new PaidReference(
-            Json.Text(body_, "reference") ?? reference,
-            Json.Text(body_, "entity") ?? "-",
+            Json.Text(payment, "reference") ?? reference,
+            Json.Text(payment, "entity") ?? "-",
             paid,
-            Json.Text(body_, "referenceStatus"),
-            Json.Text(body_, "paymentId") ?? "-",
-            Json.Text(body_, "simulationId"),
+            Json.Text(payment, "referenceStatus"),
+            Json.Text(payment, "paymentId") ?? "-",
+            Json.Text(payment, "simulationId"),
             Json.Text(callback, "target") ?? "none",
             Json.Text(callback, "url"),
             Json.Text(callback, "accessKey"));
